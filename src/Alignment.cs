@@ -1,0 +1,9 @@
+namespace CommandProvider
+{
+    public enum Alignment
+    {
+        Left,
+        Center,
+        Right
+    }
+}

@@ -1,0 +1,9 @@
+namespace CommandProvider
+{
+    public enum ColumnType
+    {
+        String,
+        Int,
+        Pointer
+    }
+}

@@ -1,0 +1,7 @@
+namespace CommandProvider
+{
+    public interface ICommandProvider
+    {
+        void RunCommand(string command, string arguments);
+    }
+}
