@@ -533,6 +533,7 @@ namespace CommandProvider
                     fieldInfo = new CORDB_FIELD_INFO[numFields];
 
                     numGenericArguments = shared.GetGenericArguments(null, 0);
+                    genericArguments = new UInt64[numGenericArguments];
                     shared.GetGenericArguments(genericArguments, numGenericArguments);
 
                     shared.GetFields(fieldInfo, numFields);
