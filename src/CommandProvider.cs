@@ -1593,7 +1593,7 @@ namespace CommandProvider
             {
                 for (ulong arrayIndex = 0; arrayIndex < count; arrayIndex++)
                 {
-                    if (arrayIndex > dieAtCount)
+                    if (arrayIndex >= dieAtCount)
                     {
                         died = true;
                         break;

@@ -68,9 +68,12 @@ namespace CommandProvider.Tests
         [Fact]
         public void DumpArrayPrintsElementsAndARange()
         {
-            var output = Run("dumparray2 0x2003000");
-            Assert.Contains("Array:       Number of elements 5, Type System.Int32\nBounds:       [0..4]\n", output);
-            Assert.Contains("  [4] |    50 | 0000000002003020\n", output);
+            var output = Run("dumparray2 0x2003100");
+            Assert.Contains("Array:       Number of elements 120, Type System.Int32\nBounds:       [0..119]\n", output);
+            var rows = output.Split('\n').Where(line => line.TrimStart().StartsWith("[")).ToArray();
+            Assert.Equal(100, rows.Length);
+            Assert.Equal(" [99] |    99 | 000000000200329C", rows.Last());
+            Assert.EndsWith("\nMore than 100 elements in array. Use custom bounds to print array.\n", output);
 
             var range = Run("dumparray2 [2,0..1] 0x2005000");
             Assert.Contains("Size:        56\nArray:       Rank 2, Number of elements 6, Type System.Int32\nBounds:       [1..2,0..2]\n", range);
