@@ -85,6 +85,19 @@ namespace StandIn
             return entry.TryGetProperty(name, out value) ? value.EnumerateArray() : Enumerable.Empty<JsonElement>();
         }
 
+        /// <summary>
+        /// Returns the total count and fills at most count entries of the buffer, as the debugger does.
+        /// </summary>
+        internal static int Fill<T>(T[] items, T[] buffer, int count)
+        {
+            for (int i = 0; i < Math.Min(count, items.Length); i++)
+            {
+                buffer[i] = items[i];
+            }
+
+            return items.Length;
+        }
+
         int Read(ulong address, byte[] buffer)
         {
             int read = 0;

@@ -127,12 +127,7 @@ namespace StandIn
         public int EnumFields(int typeToken, int[] fields, int count)
         {
             var tokens = TypeDef(typeToken)?.Fields.Select(f => (int)f.Token).ToArray() ?? new int[0];
-            for (int i = 0; i < Math.Min(count, tokens.Length); i++)
-            {
-                fields[i] = tokens[i];
-            }
-
-            return tokens.Length;
+            return TargetProcess.Fill(tokens, fields, count);
         }
 
         public void GetFieldProps(int fieldToken, out int dataType, out string name, out FieldAttributes attributes,
@@ -222,27 +217,14 @@ namespace StandIn
             m_genericArguments = TargetProcess.List(entry, "genericArguments").Select(a => TargetProcess.Hex(a.GetString())).ToArray();
         }
 
-        /// <summary>
-        /// Returns the total count and fills at most count entries, as the debugger does.
-        /// </summary>
-        static int Fill<T>(T[] items, T[] buffer, int count)
-        {
-            for (int i = 0; i < Math.Min(count, items.Length); i++)
-            {
-                buffer[i] = items[i];
-            }
-
-            return items.Length;
-        }
-
         public int GetFields(CORDB_FIELD_INFO[] buffer, int count)
         {
-            return Fill(m_fields, buffer, count);
+            return TargetProcess.Fill(m_fields, buffer, count);
         }
 
         public int GetGenericArguments(ulong[] buffer, int count)
         {
-            return Fill(m_genericArguments, buffer, count);
+            return TargetProcess.Fill(m_genericArguments, buffer, count);
         }
     }
 
