@@ -962,7 +962,8 @@ namespace CommandProvider
                                         issueVt = true;
                                         break;
                                     default:
-                                        // Nothing to put here.
+                                        // No value to show, but the empty cell keeps the row at six cells.
+                                        table.Put("");
                                         break;
                                 }
                             }

@@ -109,13 +109,15 @@ namespace CommandProvider.Tests
         }
 
         [Fact]
-        public void ThirtyTwoBitTargetsUseFourBytePointersAndStringOffsets()
+        public void ThirtyTwoBitTargetsUseFourBytePointersAndStringOffsetsAndKeepRowsWhole()
         {
             var output = Run("dumpobj2 1001000\ndumpobj2 1002000", "target32.json");
             Assert.Contains("EEType:      70002000\n", output);
-            Assert.Contains("     4 | Label | 01002000 | System.String |  0 | 01001004\n", output);
-            Assert.Contains("       |       | \"32-bit\" |               |    |         \n", output);
-            Assert.Contains("     8 | Value |        7 | System.Int32  |  1 | 01001008\n", output);
+            Assert.Contains(
+                "     4 | Label  | 01002000 | System.String |  0 | 01001004\n" +
+                "       |        | \"32-bit\" |               |    |         \n" +
+                "     8 | Value  |        7 | System.Int32  |  1 | 01001008\n" +
+                "     C | Letter |          | System.Char   |  1 | 0100100C\n", output);
             Assert.EndsWith("Name:        System.String\nEEType:      70001100\nString:      \"32-bit\"\n", output);
         }
 
