@@ -159,19 +159,13 @@ namespace StandIn
 
         public void GetTypeFields(COR_TYPEID id, int celt, COR_FIELD[] fields, out int needed)
         {
-            var type = Type(id.token1);
-            needed = type.Fields.Count;
-            for (int i = 0; i < Math.Min(celt, needed); i++)
+            needed = Fill(Type(id.token1).Fields.Select(field => new COR_FIELD
             {
-                var field = type.Fields[i];
-                fields[i] = new COR_FIELD
-                {
-                    token = (int)field.Token,
-                    offset = field.Offset,
-                    id = new COR_TYPEID { token1 = field.Type },
-                    fieldType = Type(field.Type).ElementType
-                };
-            }
+                token = (int)field.Token,
+                offset = field.Offset,
+                id = new COR_TYPEID { token1 = field.Type },
+                fieldType = Type(field.Type).ElementType
+            }).ToArray(), fields, celt);
         }
 
         public void GetTypeForTypeID(COR_TYPEID id, out ICorDebugType type)
