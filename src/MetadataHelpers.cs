@@ -21,11 +21,9 @@ namespace CommandProvider
             ICorDebugModule icdModule;
             icdClass.GetModule(out icdModule);
 
-            var retVal = icdModule;
-
             IMetadataImport import;
             var iidImport = typeof(IMetadataImport).GUID;
-            int hr = retVal.GetMetaDataInterface(ref iidImport, out import);
+            int hr = icdModule.GetMetaDataInterface(ref iidImport, out import);
             if (hr < 0)
             {
                 throw new Exception("Failed to retrieve metadata interface");
