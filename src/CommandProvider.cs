@@ -556,7 +556,7 @@ namespace CommandProvider
                             CorMetadataImport metadata = iCorDebugType.GetMetadata();
                             // Field names are collected in metadata enumeration order, and the
                             // field info ordinals below index into this list.
-                            foreach (int t in metadata.EnumFields(iCorDebugType.GetToken()))
+                            foreach (int fieldToken in metadata.EnumFields(iCorDebugType.GetToken()))
                             {
                                 int dataType;
                                 string fieldName;
@@ -565,7 +565,7 @@ namespace CommandProvider
                                 int elementType;
                                 byte[] value;
 
-                                metadata.GetFieldProps(t, out dataType, out fieldName, out fieldAttributes,
+                                metadata.GetFieldProps(fieldToken, out dataType, out fieldName, out fieldAttributes,
                                     out rvaAddress, out elementType, out value);
 
                                 fields.Add(fieldName);
@@ -648,7 +648,7 @@ namespace CommandProvider
 
             // Total number of records seen. The "Matched rows" line appears only when the filters
             // dropped something.
-            int totalRows1 = totalRows + 1;
+            int recordCount = totalRows + 1;
 
             // Output to CSV if requested.
             if (csv != null)
@@ -668,9 +668,9 @@ namespace CommandProvider
                 Write(table.SummaryView());
             }
 
-            if (matchedRows != totalRows1)
+            if (matchedRows != recordCount)
             {
-                WriteLine("Matched rows: {0} / {1}", matchedRows, totalRows1);
+                WriteLine("Matched rows: {0} / {1}", matchedRows, recordCount);
             }
         }
 
@@ -776,11 +776,11 @@ namespace CommandProvider
                         string fieldName;
                         FieldAttributes fieldAttributes;
                         byte[] rvaAddress;
-                        int elementType1;
+                        int fieldElementType;
                         byte[] value;
 
                         metadata.GetFieldProps(field, out dataType, out fieldName, out fieldAttributes,
-                            out rvaAddress, out elementType1, out value);
+                            out rvaAddress, out fieldElementType, out value);
 
                         tableFields.Put(fieldName);
                     }
