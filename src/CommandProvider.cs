@@ -560,7 +560,7 @@ namespace CommandProvider
                             {
                                 int dataType;
                                 string fieldName;
-                                System.Reflection.FieldAttributes fieldAttributes;
+                                FieldAttributes fieldAttributes;
                                 byte[] rvaAddress;
                                 int elementType;
                                 byte[] value;
@@ -589,7 +589,7 @@ namespace CommandProvider
                     {
                         if ((addressFilter == null) || addressFilter(address))
                         {
-                            if ((sizeFilter == null) || sizeFilter((UInt64)typeSize))
+                            if ((sizeFilter == null) || sizeFilter(typeSize))
                             {
                                 if ((nameFilter == null) || nameFilter(typeName))
                                 {
@@ -689,7 +689,7 @@ namespace CommandProvider
                 string eetypeString = arguments[i];
                 try
                 {
-                    UInt64 eetype = UInt64.Parse(eetypeString, System.Globalization.NumberStyles.HexNumber);
+                    UInt64 eetype = UInt64.Parse(eetypeString, NumberStyles.HexNumber);
                     eeTypes.Add(eetype);
                 }
                 catch (Exception e)
@@ -882,7 +882,7 @@ namespace CommandProvider
                     {
                         int dataType;
                         string fieldName;
-                        System.Reflection.FieldAttributes fieldAttributes;
+                        FieldAttributes fieldAttributes;
                         byte[] rvaAddress;
                         int elementType;
                         byte[] value;
@@ -1140,7 +1140,7 @@ namespace CommandProvider
                 table.AddColumnPointer("Address", Alignment.Right);
 
                 var layoutWalkCorId = typeId;
-                List<Microsoft.Samples.Debugging.CorDebug.NativeApi.COR_TYPEID> metadataStack = new List<Microsoft.Samples.Debugging.CorDebug.NativeApi.COR_TYPEID>();
+                List<COR_TYPEID> metadataStack = new List<COR_TYPEID>();
                 // Walks the parent chain until the type ID is all zeros, collecting the type
                 // itself and each base type.
                 while (layoutWalkCorId.token1 != 0 || layoutWalkCorId.token2 != 0)
